@@ -11,6 +11,10 @@ namespace VELBELIO.Msg
         /// </summary>
         Test = 1,
         /// <summary>
+        /// 连接测试
+        /// </summary>
+        Conn = 2,
+        /// <summary>
         /// 登陆
         /// </summary>
         Login_Login = 10001,

@@ -6,9 +6,6 @@ using VELBELIO.Msg;
 
 namespace VELBELIO.MsgControl
 {
-    public delegate void RequestEvent(object obj);
-    public delegate void RequestOtherEvent(uint key, uint bagnum, object obj);
- 
     public class Request : IRequest
     {
         static Word wd = new Word("0.0.0.0", 0, false);

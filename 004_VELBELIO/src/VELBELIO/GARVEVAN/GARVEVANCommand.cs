@@ -34,6 +34,8 @@ namespace VELBELIO.GARVEVAN
     public enum DataBuffEnum : int
     {
         Send =1,
-        Resive=0
+        Resive=0,
+        File = Send,
+        String = Resive
     }
 }
