@@ -155,6 +155,11 @@ namespace VELBELIO.MsgControl
         {
             return HttpUtility.UrlEncode(str);
         }
+        //还原发送的数据包（去掉ZNParams表单编码）
+        private byte[] getdecoding(byte[] form)
+        {
+            return Convert.FromBase64String(HttpUtility.UrlDecode(Encoding.ASCII.GetString(form).Substring("ZNParams=".Length)));
+        }
         //加载进度
         /// <summary>
         /// 进度
@@ -194,14 +199,14 @@ namespace VELBELIO.MsgControl
             {
                 case DownData.DownEnum.DownError://数据发送错误
                     //原数据 加入timeout
-                    ReceiveTimeOut(ddnum, ((DownData.DownLoad)sender).Senddata);
+                    ReceiveTimeOut(ddnum, getdecoding(((DownData.DownLoad)sender).Senddata));
                     break;
                 case DownData.DownEnum.DownEnd://加载ok
                     ReceiveEnd(ddnum, ((DownData.DownLoad)sender).GetData());
                     break;
                 case DownData.DownEnum.DownTimtOut:
                     //原数据 加入timeout
-                    ReceiveTimeOut(ddnum, ((DownData.DownLoad)sender).Senddata);
+                    ReceiveTimeOut(ddnum, getdecoding(((DownData.DownLoad)sender).Senddata));
                     break;
             }
         }

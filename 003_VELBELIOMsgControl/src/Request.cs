@@ -279,7 +279,8 @@ namespace VELBELIO.MsgControl
         private static void wd_ReceiveEnd(uint key, uint bnum, byte[] data, DataBuffEnum dbf)
         {
             MsgControlModle msc = servers[key].mcs.Get(bnum);
-            servers[key].mcs.Remove(bnum);
+            if (dbf == DataBuffEnum.File)
+                servers[key].mcs.Remove(bnum);
             if (msc != null && dbf == DataBuffEnum.File)
             {
 

@@ -575,6 +575,7 @@ namespace VELBELIO.GARVEVAN
                     }
                     catch (System.Exception e)
                     {
+                        if (stop) break;
                         DebugControl.ThrowException(e, "");
                         continue;
                     }

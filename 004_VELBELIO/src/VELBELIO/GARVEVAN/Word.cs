@@ -294,6 +294,7 @@ namespace VELBELIO.GARVEVAN
                         ci.SendNotBag(buf, text, db.SendOrResive);
                         break;
                     case CommandEnum.ReviceOver:
+                        bagdata = buf.SendData;
                         ci.SendEnd(db.Bagnum, db.SendOrResive);
                         if (SendEnd != null)
                         {
