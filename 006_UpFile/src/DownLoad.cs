@@ -78,7 +78,7 @@ namespace UpFile
                 {
                     if (!Directory.Exists(Path.GetDirectoryName(destinationfile)))
                     { Directory.CreateDirectory(Path.GetDirectoryName(destinationfile)); }
-                    dfilestream = new FileStream(destinationfile, FileMode.Create, FileAccess.Write);
+                    dfilestream = new FileStream(destinationfile, FileMode.Create, FileAccess.Write, FileShare.Read);
                 }
                 catch
                 {
@@ -93,14 +93,14 @@ namespace UpFile
                 {
                     FileInfo f = null;
                     f = new FileInfo(destinationfile);
-                    dfilestream = new FileStream(destinationfile, FileMode.Append, FileAccess.Write);
+                    dfilestream = new FileStream(destinationfile, FileMode.Append, FileAccess.Write, FileShare.Read);
                     nowfilesize = f.Length;
                 }
                 catch
                 {
                     try
                     {
-                        dfilestream = new FileStream(destinationfile, FileMode.Create, FileAccess.Write);
+                        dfilestream = new FileStream(destinationfile, FileMode.Create, FileAccess.Write, FileShare.Read);
                     }
                     catch
                     {
@@ -132,7 +132,7 @@ namespace UpFile
                         dfilestream.Close();
                         dfilestream.Dispose();
 
-                        dfilestream = new FileStream(destinationfile, FileMode.Create, FileAccess.Write);
+                        dfilestream = new FileStream(destinationfile, FileMode.Create, FileAccess.Write, FileShare.Read);
                     }
                     catch
                     {

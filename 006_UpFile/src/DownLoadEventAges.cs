@@ -2,6 +2,9 @@ using System;
 
 namespace UpFile
 {
+    public delegate void DownLoadEvent(object sender, DownLoadEventAges e);
+    public delegate void DownLoadErrorEvent(object sender, string str, bool isok);
+
     /// <summary>
     /// Download progress as a byte total and bytes received so far.
     /// </summary>

@@ -1,6 +1,7 @@
 using UpFile.Properties;
 using System;
 using System.Windows.Forms;
+using uninst;
 
 namespace UpFile
 {

@@ -19,7 +19,7 @@ namespace UpFile
         /// </summary>
         public static string DesEncrypt(string input)
         {
-            return DesEncrypt(input, "abdcefgh");
+            return DesEncrypt(input, "abcdefgh");
         }
 
         /// <summary>

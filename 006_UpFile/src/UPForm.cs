@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
+using uninst;
 using UpFile.Properties;
 
 namespace UpFile

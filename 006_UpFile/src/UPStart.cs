@@ -244,6 +244,7 @@ namespace UpFile
                                 before.VeRegedit("Versions", ux.Versions);
                             }
                             MessageBox.Show("已经是最新版本", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            dispose();
                         }
                     }));
                 th2.IsBackground = false;//设置为前台线程
@@ -318,9 +319,9 @@ namespace UpFile
                         {
                             UpFile(fis,false);//更新文件
                         }
+                        HTUP();
+                        dispose();
                     }));
-                    HTUP();
-                    dispose();
                 }));
             }
             else
