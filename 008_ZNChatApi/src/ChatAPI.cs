@@ -21,13 +21,13 @@ namespace ZNChatApi
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void UpdateOnlineStateCallBack(IntPtr des);
 
         /// <summary>
-        /// 原生库保存回调指针，委托须在程序生命期内保持可达
+        /// 原生库保存每类回调的最新指针，委托须在被替换前保持可达
         /// </summary>
-        private static readonly List<Delegate> callbacks = new List<Delegate>();
+        private static readonly Dictionary<Type, Delegate> callbacks = new Dictionary<Type, Delegate>();
 
-        private static T Keep<T>(T callback) where T : class
+        private static T Keep<T>(T callback) where T : Delegate
         {
-            lock (callbacks) callbacks.Add((Delegate)(object)callback);
+            lock (callbacks) callbacks[typeof(T)] = callback;
             return callback;
         }
 
