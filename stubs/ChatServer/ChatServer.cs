@@ -25,10 +25,8 @@ namespace ChatServer
             public void Send(string line) { lock (this) { Out.Write(line + "\n"); Out.Flush(); } }
         }
 
-        class StoredFile { public byte[] Data; public string Node; }
-
         readonly Dictionary<string, Client> online = new Dictionary<string, Client>();
-        readonly Dictionary<string, StoredFile> files = new Dictionary<string, StoredFile>();
+        readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
         readonly TcpListener listener;
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
 
@@ -131,22 +129,22 @@ namespace ChatServer
                             string server = "FSCFile_" + Guid.NewGuid().ToString("N").Substring(0, 16).ToUpper() + "_" + client.Id + "_" + DateTime.Now.ToString("yyyy-MM-dd-HH");
                             string node = "{\"filetype\":" + Json(Path.GetExtension(f[3]).TrimStart('.')) + ",\"filesize\":" + data.Length + ",\"from\":" + Json(client.Id) +
                                 ",\"servername\":" + Json(server) + ",\"sourcename\":" + Json(f[3]) + ",\"type\":\"file\"}";
-                            lock (files) files[server] = new StoredFile { Data = data, Node = node };
+                            lock (files) files[server] = data;
                             bool sent = Relay(client, f[2], "file", node);
                             Console.WriteLine(client.Id + " -> " + f[2] + " file " + f[3] + " as " + server);
                             client.Send("SENT\t" + f[2] + "\tfile\t" + (sent ? 1 : 0) + "\t" + f[1] + "\t" + Now());
                             break;
                         case "FGET":
-                            StoredFile file;
+                            byte[] file;
                             lock (files) files.TryGetValue(f[2], out file);
                             if (file == null) { client.Send("FERR\t" + f[1]); break; }
                             int off = 0;
                             do
                             {
-                                int n = Math.Min(8192, file.Data.Length - off);
-                                client.Send("FDATA\t" + f[1] + "\t" + file.Data.Length + "\t" + BitConverter.ToString(file.Data, off, n).Replace("-", ""));
+                                int n = Math.Min(8192, file.Length - off);
+                                client.Send("FDATA\t" + f[1] + "\t" + file.Length + "\t" + BitConverter.ToString(file, off, n).Replace("-", ""));
                                 off += n;
-                            } while (off < file.Data.Length);
+                            } while (off < file.Length);
                             break;
                     }
                 }
