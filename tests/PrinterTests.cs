@@ -37,11 +37,7 @@ namespace VELBELIO.Tests
         [Fact]
         public void PreviewShowsItemsNumberedInOrder()
         {
-            var timer = new Timer { Interval = 300 };
-            timer.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); };
-            timer.Start();
-            TextPrinter.Preview(new List<string> { @"{\rtf1 apple}", @"{\rtf1 \b pear\b0}" });
-            timer.Stop();
+            UpFileTests.WithWindowsClosed(() => TextPrinter.Preview(new List<string> { @"{\rtf1 apple}", @"{\rtf1 \b pear\b0}" }));
             string text = Shared().Text;
             Assert.True(text.IndexOf("1、") < text.IndexOf("apple") && text.IndexOf("apple") < text.IndexOf("2、") && text.IndexOf("2、") < text.IndexOf("pear"), text);
         }

@@ -66,14 +66,12 @@ namespace VELBELIO.Tests
     {
         const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
 
-        static string Md5(byte[] data) { return BitConverter.ToString(System.Security.Cryptography.MD5.Create().ComputeHash(data)).Replace("-", ""); }
-
         static byte[] Payload(int size, int seed) { var b = new byte[size]; new Random(seed).NextBytes(b); return b; }
 
         static string TempDir() { string d = Path.Combine(Path.GetTempPath(), "upfile-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
 
         /// <summary>Closes every open window (message boxes included) while a call runs.</summary>
-        static void WithWindowsClosed(Action action)
+        internal static void WithWindowsClosed(Action action)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 300 };
             timer.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); };
@@ -94,7 +92,7 @@ namespace VELBELIO.Tests
 
         static string List(RangeServer server, string must, params string[] files)
         {
-            string items = string.Join("", files.Select(f => "<Fileitem FileSAddress=\"" + server.Url("/files/" + f) + "\" FileDAddress=\"/" + f + "\" Scheckstr=\"" + Md5(server.Files["/files/" + f]).ToLower() + "\" checkisMust=\"" + must + "\" Titleid=\"1\" />"));
+            string items = string.Join("", files.Select(f => "<Fileitem FileSAddress=\"" + server.Url("/files/" + f) + "\" FileDAddress=\"/" + f + "\" Scheckstr=\"" + UpFile.MD5.GetMd5Hash(server.Files["/files/" + f]).ToLower() + "\" checkisMust=\"" + must + "\" Titleid=\"1\" />"));
             return "<UpdateXml Versions=\"2.0." + files.Length + "\" checkisBackground=\"false\"><Uptitles><Uptitle id=\"1\" title=\"t\" /></Uptitles><Files>" + items + "</Files><HTFiles /></UpdateXml>";
         }
 
@@ -157,20 +155,20 @@ namespace VELBELIO.Tests
             {
                 byte[] big = Payload(500000, 2);
                 server.Files["/big.bin"] = big;
-                Assert.Equal("True 下载完成", Download(server, "/big.bin", dir + "/big.bin", Md5(big)));
+                Assert.Equal("True 下载完成", Download(server, "/big.bin", dir + "/big.bin", UpFile.MD5.GetMd5Hash(big)));
                 Assert.Equal(big, File.ReadAllBytes(dir + "/big.bin"));
                 Assert.Contains("/big.bin bytes=409600-499999", server.Ranges);
                 Assert.False(File.Exists(dir + "/big.bin.upchk"));
 
                 // A partial file with its check file is resumed from where it stopped.
                 File.WriteAllBytes(dir + "/part.bin", big.Take(100000).ToArray());
-                File.WriteAllText(dir + "/part.bin.upchk", UpFile.MD5.Encrypt(Md5(big) + Md5(big.Take(100000).ToArray())));
+                File.WriteAllText(dir + "/part.bin.upchk", UpFile.MD5.Encrypt(UpFile.MD5.GetMd5Hash(big) + UpFile.MD5.GetMd5Hash(big.Take(100000).ToArray())));
                 server.Files["/part.bin"] = big;
-                Assert.Equal("True 下载完成", Download(server, "/part.bin", dir + "/part.bin", Md5(big)));
+                Assert.Equal("True 下载完成", Download(server, "/part.bin", dir + "/part.bin", UpFile.MD5.GetMd5Hash(big)));
                 Assert.Equal(big, File.ReadAllBytes(dir + "/part.bin"));
                 Assert.Contains("/part.bin bytes=100000-", server.Ranges);
 
-                Assert.Equal("False 文件已损坏", Download(server, "/big.bin", dir + "/bad.bin", Md5(new byte[] { 1 })));
+                Assert.Equal("False 文件已损坏", Download(server, "/big.bin", dir + "/bad.bin", UpFile.MD5.GetMd5Hash(new byte[] { 1 })));
             }
         }
 
