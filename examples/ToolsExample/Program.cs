@@ -16,8 +16,8 @@ namespace ToolsExample
             string key = args.Length > 1 ? args[1] : "12345678";
 
             string des = Encryption.DesEncrypt(text, key);
-            Console.WriteLine("DES(" + key + "): " + des);
-            Console.WriteLine("DES back: " + Encryption.DesDecrypt(des, key));
+            Console.WriteLine("DES(" + key + "): " + (des ?? "null (bad key; DES needs 8 characters)"));
+            if (des != null) Console.WriteLine("DES back: " + Encryption.DesDecrypt(des, key));
             Console.WriteLine("MD5: " + Encryption.Encrypt(text));
             Console.WriteLine("Random: " + Encryption.RandomNumber());
             string xml = FlashXML.EncodeInvoke("echo", new List<string>(text.Split(' ')));
