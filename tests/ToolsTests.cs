@@ -74,6 +74,7 @@ namespace VELBELIO.Tests
             Assert.Equal(new[] { "A", "B", "As" }, new List<string>(d.Keys).ToArray());
             Assert.Equal("three", d["As"]);
             Assert.Empty(ResolveHelper.ResolveContent("", "opt"));
+            Assert.Equal("two\nlines", ResolveHelper.ResolveContent("<opt sort='A'>two\nlines</opt><opt sort='B'>b</opt>", "opt")["A"]);
 
             var options = new Dictionary<string, string> { { "x", "1" }, { "y", "2" } };
             Assert.Equal(2, ResolveHelper.ResolveContent(c, "opt", "选择题", options).Count);
@@ -89,6 +90,10 @@ namespace VELBELIO.Tests
             Assert.Equal(list, back);
             Assert.Equal(list, (List<object>)ZipHelp.DecompressionObject(ZipHelp.CompressionObject(list)));
             Assert.Null(ZipHelp.CompressionObject(null));
+            var info = new VELBELIO.Msg.Information(VELBELIO.Msg.MessageEnum.Conn);
+            info.Params.Add(new[] { "a" });
+            Assert.Equal("a", ((string[])((VELBELIO.Msg.Information)ZipHelp.DecompressionObject(ZipHelp.CompressionObject(info))).Params[0])[0]);
+            Assert.Throws<System.Runtime.Serialization.SerializationException>(() => ZipHelp.DecompressionObject(ZipHelp.CompressionObject(new System.Text.StringBuilder("x"))));
             Assert.Equal("00ff1a", ZipHelp.Bytes2Hex(new byte[] { 0, 255, 26 }));
             Assert.Equal(new byte[] { 0, 255, 26 }, ZipHelp.Hex2Bytes("00FF1a"));
             Assert.Empty(ZipHelp.Hex2Bytes("abc"));

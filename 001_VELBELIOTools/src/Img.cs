@@ -42,7 +42,7 @@ namespace VELBELIO.Tools
                 MemoryStream msm = new MemoryStream();
 
                 image.Save(msm, System.Drawing.Imaging.ImageFormat.Jpeg);
-                byte[] newbt = msm.GetBuffer();
+                byte[] newbt = msm.ToArray();
 
                 g.Dispose();
                 image.Dispose();

@@ -28,7 +28,7 @@ namespace VELBELIO.Tools
                     key.Add(n.Value);
                 }
 
-                Regex r_contect = new Regex("(?<='>).*?(?=</" + labelSign + ">)", RegexOptions.IgnoreCase);
+                Regex r_contect = new Regex("(?<='>).*?(?=</" + labelSign + ">)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 m = r_contect.Matches(content);
                 foreach (Match n in m)
                 {
@@ -67,7 +67,7 @@ namespace VELBELIO.Tools
                     key.Add(n.Value);
                 }
              
-                Regex r_contect = new Regex("(?<='>).*?(?=</" + labelSign + ">)", RegexOptions.IgnoreCase);
+                Regex r_contect = new Regex("(?<='>).*?(?=</" + labelSign + ">)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 m = r_contect.Matches(content);
                 foreach (Match n in m)
                 {

@@ -112,8 +112,27 @@ namespace VELBELIO.Tools
             //还原
             object objReduction = null;
             BinaryFormatter gzB = new BinaryFormatter();
+            gzB.Binder = new KnownTypesBinder();
             objReduction = gzB.Deserialize(gzs);
             return objReduction;
+        }
+
+        /// <summary>
+        /// 只还原基本类型、mscorlib 的集合与 VELBELIO 程序集的类型
+        /// </summary>
+        private sealed class KnownTypesBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                Type t = type;
+                while (t != null && t.IsArray) t = t.GetElementType();
+                if (t != null && (t.Assembly == typeof(object).Assembly
+                    ? t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(DateTime) || t == typeof(TimeSpan) || t == typeof(Guid) || t.Namespace == "System.Collections" || t.Namespace == "System.Collections.Generic"
+                    : t.Assembly.GetName().Name.StartsWith("VELBELIO")))
+                    return type;
+                throw new System.Runtime.Serialization.SerializationException("Type not allowed: " + typeName);
+            }
         }
 
         /// <summary>
