@@ -173,6 +173,17 @@ namespace VELBELIO.Tests
         }
 
         [Fact]
+        public void WordLinkReturnsWhenDisposed()
+        {
+            var w = new Word("127.0.0.1", 0, false);
+            var link = System.Threading.Tasks.Task.Run(() => w.Link("127.0.0.1", ServerFixture.FreePort(true)));
+            Thread.Sleep(500);
+            w.Dispose();
+            Assert.True(link.Wait(15000));
+            Assert.Equal(0u, link.Result);
+        }
+
+        [Fact]
         public void BufferReassemblesOutOfOrderAndListsMissingPackets()
         {
             var buf = new DataBuffer(0, false);

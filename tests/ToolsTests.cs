@@ -94,6 +94,8 @@ namespace VELBELIO.Tests
             info.Params.Add(new[] { "a" });
             Assert.Equal("a", ((string[])((VELBELIO.Msg.Information)ZipHelp.DecompressionObject(ZipHelp.CompressionObject(info))).Params[0])[0]);
             Assert.Throws<System.Runtime.Serialization.SerializationException>(() => ZipHelp.DecompressionObject(ZipHelp.CompressionObject(new System.Text.StringBuilder("x"))));
+            Assert.Equal(list, (List<object>)VELBELIO.GARVEVAN.ZipHelp.DecompressionObject(VELBELIO.GARVEVAN.ZipHelp.CompressionObject(list)));
+            Assert.Throws<System.Runtime.Serialization.SerializationException>(() => VELBELIO.GARVEVAN.ZipHelp.DecompressionObject(VELBELIO.GARVEVAN.ZipHelp.CompressionObject(new System.Text.StringBuilder("x"))));
             Assert.Equal("00ff1a", ZipHelp.Bytes2Hex(new byte[] { 0, 255, 26 }));
             Assert.Equal(new byte[] { 0, 255, 26 }, ZipHelp.Hex2Bytes("00FF1a"));
             Assert.Empty(ZipHelp.Hex2Bytes("abc"));

@@ -108,13 +108,15 @@ namespace VELBELIO.Tools
                 return null;
             System.IO.MemoryStream mstCompression = new System.IO.MemoryStream(bytes);
             mstCompression.Seek(0, SeekOrigin.Begin);
-            System.IO.Compression.DeflateStream gzs = new System.IO.Compression.DeflateStream(mstCompression, System.IO.Compression.CompressionMode.Decompress, true);
-            //还原
-            object objReduction = null;
-            BinaryFormatter gzB = new BinaryFormatter();
-            gzB.Binder = new KnownTypesBinder();
-            objReduction = gzB.Deserialize(gzs);
-            return objReduction;
+            using (System.IO.Compression.DeflateStream gzs = new System.IO.Compression.DeflateStream(mstCompression, System.IO.Compression.CompressionMode.Decompress, true))
+            {
+                //还原
+                object objReduction = null;
+                BinaryFormatter gzB = new BinaryFormatter();
+                gzB.Binder = new KnownTypesBinder();
+                objReduction = gzB.Deserialize(gzs);
+                return objReduction;
+            }
         }
 
         /// <summary>

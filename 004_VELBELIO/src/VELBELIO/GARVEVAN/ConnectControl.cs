@@ -202,7 +202,7 @@ namespace VELBELIO.GARVEVAN
             {
                 if (_bagnum > Config.MaxBagNum)
                     _bagnum = 0;
-                for (uint id = _bagnum; id <= Config.MaxBagNum; id++)
+                for (uint id = _bagnum, n = 0; n <= Config.MaxBagNum; id = id < Config.MaxBagNum ? id + 1 : 0, n++)
                 {
                     if (!_senddata.ContainsKey(id))
                     {
@@ -515,6 +515,7 @@ namespace VELBELIO.GARVEVAN
                 if (dbf == DataBuffEnum.Send)
                 {
                     if ((bagnum >= 0 && bagnum <= Config.MaxBagNum))
+                    lock (locksend)
                     {
                         if (_senddata[bagnum].SendAndReceive)//如果需要等待回复则不删除不然有可能产生回复关联异常
                         {
@@ -531,9 +532,9 @@ namespace VELBELIO.GARVEVAN
                 {
                     if ((bagnum >= 0 && bagnum <= Config.MaxBagNum))
                     {
-                        _receivedata[bagnum].SendData = null;
                         lock (lockreceive)
                         {
+                            _receivedata[bagnum].SendData = null;
                             _receivedata.Remove(bagnum);
 
                             _receivedataend.Add(bagnum);
@@ -551,6 +552,7 @@ namespace VELBELIO.GARVEVAN
             try
             {
                 if (dbf == DataBuffEnum.Send)
+                lock (locksend)
                 {
                     _senddata[bagnum].SendData = null;
                     _senddata.Remove(bagnum);
@@ -593,7 +595,7 @@ namespace VELBELIO.GARVEVAN
             {
                 if (ia.IsCompleted)
                 {
-                    ConnSK.EndSend(ia);
+                    ConnSK.EndSendTo(ia);
                 }
             }
             catch (Exception ex)
@@ -711,6 +713,7 @@ namespace VELBELIO.GARVEVAN
         {
             DataBuffer dbi = null;
             if (dbe == DataBuffEnum.Send)
+            lock (locksend)
             {
                 if (_senddata.ContainsKey(bagnum))
                 {
@@ -722,6 +725,7 @@ namespace VELBELIO.GARVEVAN
                 }
             }
             else
+            lock (lockreceive)
             {
                 if (_receivedata.ContainsKey(bagnum))
                 {

@@ -172,6 +172,7 @@ namespace VELBELIO.GARVEVAN
             else
             {
                 StringBuilder sb = new StringBuilder();
+                lock (_receivedatalock)
                 for (uint i = 0; i < RCount; i++)
                 {
                     if (!_receivedata.ContainsKey(i))

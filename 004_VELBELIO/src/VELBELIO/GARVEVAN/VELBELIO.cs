@@ -254,7 +254,7 @@ namespace VELBELIO.GARVEVAN
             {
                 names = new StringBuilder();
                 keyloop = 1;
-                while (keyloop < Config.MaxLinkCount)
+                while (keyloop <= Config.MaxLinkCount)
                 {
                     if (this[keyloop] != null)
                     {
@@ -272,8 +272,8 @@ namespace VELBELIO.GARVEVAN
                 if (names.Length > 0)
                 {
                     names.Remove(names.Length - 1, 1);
-                    File.WriteAllText("conndb.dll", names.ToString());
                 }
+                File.WriteAllText("conndb.dll", names.ToString());
             }
         }
         #endregion
@@ -454,7 +454,7 @@ namespace VELBELIO.GARVEVAN
             conns[connInfo.Key] = connInfo;
             sae.RemoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
             sae.SetBuffer(new byte[5000], 0, 5000);
-            Sockets.ReceiveFromAsync(sae);
+            if (!Sockets.ReceiveFromAsync(sae)) OnReceiveCompletion(Sockets, sae);
         }
         #endregion
         #region 连接
@@ -571,7 +571,8 @@ namespace VELBELIO.GARVEVAN
                 {
                     try
                     {
-                        while (!ConnSK.ReceiveFromAsync(sae)) ;
+                        //同步完成时数据已在sae中，交给线程池按完成处理
+                        if (!ConnSK.ReceiveFromAsync(sae)) ThreadPool.QueueUserWorkItem((o) => OnReceiveCompletion(ConnSK, sae));
                     }
                     catch (System.Exception e)
                     {
@@ -593,7 +594,7 @@ namespace VELBELIO.GARVEVAN
                                 //控制链接不返回
                                 if (bag.Key != 0 && bag.Comm != CommandEnum.ConnAgree  && bag.Comm != CommandEnum.ConnTestOK)
                                 {
-                                    conn = conns[bag.Key];
+                                    conn = this[bag.Key];
                                     conn.RhostIP = RhostIP;
                                 }
                             }
@@ -614,8 +615,8 @@ namespace VELBELIO.GARVEVAN
         public void Dispose()
         {
             stop = true;
-            this.linkconns.Clear();
-            this.conns.Clear();
+            lock (linkconns) { this.linkconns.Clear(); }
+            lock (conns) { this.conns.Clear(); }
             ConnSK.Close();
         }
 

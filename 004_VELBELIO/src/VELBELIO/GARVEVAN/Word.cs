@@ -41,7 +41,7 @@ namespace VELBELIO.GARVEVAN
             conn.OnReceive += new ConnectBaseEvent(conn_OnReceive);
             new Thread(new ThreadStart(delegate()
             {
-                while (true)
+                while (!stop)
                 {
                     StopClear(null);
                     Thread.Sleep(1800000);
@@ -402,12 +402,12 @@ namespace VELBELIO.GARVEVAN
         public void Send(byte[] data, uint key, bool isWaitReply,bool TimeOutCheck,DataBuffEnum dbf,uint bagnum)
         {
 
+            if (stop)
+            {
+                throw new Exception("连接已被释放");
+            }
             try
             {
-                if (stop)
-                {
-                    throw new Exception("连接已被释放");
-                }
                 if (isserver)
                 {
                     ThreadPool.QueueUserWorkItem(new WaitCallback(delegate(object obj)
@@ -741,7 +741,7 @@ namespace VELBELIO.GARVEVAN
                     uint nums = (uint)Config.LinkTimeOut;
                     while (num > 0)
                     {
-                        if (stop) return;
+                        if (stop) break;
                         if (!ci.SendLink() && !ci.Sendtest) break;
                         if (ci.Link) break;
                         Thread.Sleep((int)nums);
@@ -783,9 +783,9 @@ namespace VELBELIO.GARVEVAN
                         if (stop) return;
                         conn[key].SendOnline();
                         conn[key].UpLastLinkTime();
-                        Thread.Sleep((int)Config.Ochecktime);
                     }
                     catch (Exception) { ;}
+                    Thread.Sleep((int)Config.Ochecktime);
                 }
             }));
         }

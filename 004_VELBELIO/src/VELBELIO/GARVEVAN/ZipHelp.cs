@@ -110,16 +110,36 @@ namespace VELBELIO.GARVEVAN
             //以下的解压缩的方法，是使用 .Net 的 Stream 类实现的 
             MemoryStream memoryData = new MemoryStream ( bytes );
             memoryData.Seek ( 0 , SeekOrigin.Begin );
-            System.IO.Compression.DeflateStream gZipCompressionStream
-                = new System.IO.Compression.DeflateStream ( memoryData , System.IO.Compression.CompressionMode.Decompress , true );
+            using (System.IO.Compression.DeflateStream gZipCompressionStream
+                = new System.IO.Compression.DeflateStream ( memoryData , System.IO.Compression.CompressionMode.Decompress , true ))
+            {
+                object objRetn = null;
 
-            object objRetn = null;
+                //还原压缩前的二进制形式 
+                System.Runtime.Serialization.Formatters.Binary.BinaryFormatter Bf
+                    = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter ();
+                Bf.Binder = new KnownTypesBinder ();
+                objRetn = Bf.Deserialize ( gZipCompressionStream );
+                return objRetn;
+            }
+        }
 
-            //还原压缩前的二进制形式 
-            System.Runtime.Serialization.Formatters.Binary.BinaryFormatter Bf
-                = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter ();
-            objRetn = Bf.Deserialize ( gZipCompressionStream );
-            return objRetn;
+        /// <summary>
+        /// 只还原基本类型、mscorlib 的集合与 VELBELIO 程序集的类型
+        /// </summary>
+        private sealed class KnownTypesBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                Type t = type;
+                while (t != null && t.IsArray) t = t.GetElementType();
+                if (t != null && (t.Assembly == typeof(object).Assembly
+                    ? t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(DateTime) || t == typeof(TimeSpan) || t == typeof(Guid) || t.Namespace == "System.Collections" || t.Namespace == "System.Collections.Generic"
+                    : t.Assembly.GetName().Name.StartsWith("VELBELIO")))
+                    return type;
+                throw new System.Runtime.Serialization.SerializationException("Type not allowed: " + typeName);
+            }
         }
         /// <summary>
         /// bye 转 string 
