@@ -120,6 +120,7 @@ namespace VELBELIO.Tests
             Assert.Equal("null", voidDone);
             var ex = Assert.Throws<Exception>(() => new HttpRequest("127.0.0.1:" + ServerFixture.FreePort(false), 12));
             Assert.Equal("连接失败", ex.Message);
+            Assert.Equal("连接失败", Assert.Throws<Exception>(() => new HttpRequest("bad host", 15)).Message);
         }
 
         [Fact]
@@ -152,6 +153,44 @@ namespace VELBELIO.Tests
 
     public class TransportTests
     {
+        //每个连接都回同一个原始HTTP响应的服务器
+        static int RawHttp(string response)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            new Thread(() =>
+            {
+                while (true)
+                    using (var c = l.AcceptTcpClient())
+                    {
+                        c.GetStream().Read(new byte[65536], 0, 65536);
+                        byte[] b = System.Text.Encoding.ASCII.GetBytes(response);
+                        c.GetStream().Write(b, 0, b.Length);
+                    }
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)l.LocalEndpoint).Port;
+        }
+
+        [Fact]
+        public void HttpDownloadsEndOnUnsizedShortOrErrorReplies()
+        {
+            foreach (string reply in new[] { "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n1\r\nA\r\n0\r\n\r\n",
+                "HTTP/1.1 200 OK\r\nContent-Length: 100\r\n\r\n0123456789" })
+            {
+                var dl = new DownData.DownLoad("http://127.0.0.1:" + RawHttp(reply) + "/Default.aspx", new byte[] { 1 }, 1);
+                var ended = new ManualResetEventSlim();
+                DownData.DownEnum result = DownData.DownEnum.DownEnd;
+                dl.DownEnd += (sender, de, isok, num, msg) => { result = de; ended.Set(); };
+                ThreadPool.QueueUserWorkItem(o => dl.Start());
+                Assert.True(ended.Wait(30000), reply);
+                Assert.NotEqual(DownData.DownEnum.DownEnd, result);
+            }
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            var ex = Assert.Throws<Exception>(() => new HttpRequest("127.0.0.1:" + RawHttp("HTTP/1.1 200 OK\r\nContent-Length: 4\r\n\r\n!!!!"), 14));
+            Assert.Equal("连接失败", ex.Message);
+            Assert.True(watch.ElapsedMilliseconds < 30000);
+        }
+
         [Fact]
         public void HeaderRoundTripFlipsDirection()
         {
@@ -219,6 +258,10 @@ namespace VELBELIO.Tests
             Assert.Equal("[1,2]", json.GetValue_SecondaryJson(nested, "arr"));
             Assert.Equal("y", json.GetValue_SecondaryJson(nested, "b"));
             Assert.Equal("x", json.GetValue_SecondaryJson(nested, "a"));
+            string deep = "{\"o\":{\"p\":1,\"q\":2},\"b\":\"y\",\"t\":\"12:30\",\"arr\":[\"a\",\"b\"]}";
+            Assert.Equal("y", json.GetValue_SecondaryJson(deep, "b"));
+            Assert.Equal("12:30", json.GetValue_SecondaryJson(deep, "t"));
+            Assert.Equal("[\"a\",\"b\"]", json.GetValue_SecondaryJson(deep, "arr"));
         }
     }
 }

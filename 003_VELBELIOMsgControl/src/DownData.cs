@@ -179,7 +179,6 @@ namespace VELBELIO.MsgControl
             private HttpWebResponse GetResponse(string url, int index, int length, byte[] data)
             {
                 HttpWebResponse hwrs=null;
-                errornum = 0;
 
                 while (true)
                 {
@@ -210,6 +209,8 @@ namespace VELBELIO.MsgControl
                             }
                             catch { }
                         }
+                        if (we.Response != null)
+                            we.Response.Close();
                         if (isContinue)
                         {
                             continue;
@@ -294,6 +295,11 @@ namespace VELBELIO.MsgControl
                             return;
                         //============================开始数据处理
                         int m = sfilestream.EndRead(ia);//读取此数据块已下载字节数
+                        if (m == 0)//连接在数据收全前关闭
+                        {
+                            Unexpectedlyterminated(DownEnum.DownError, "获取数据不完整");
+                            return;
+                        }
                         byte[] bt0 = new byte[m];
                         Array.Copy(filedata, bt0, m);//有效数据
                         dataLs.AddRange(bt0);
@@ -328,7 +334,6 @@ namespace VELBELIO.MsgControl
                     }
                     catch (Exception ex)
                     {
-                        errornum = 0;  //重置计数器
                         while (true)
                         {
                             if (isStop)

@@ -59,7 +59,9 @@ namespace VELBELIO.MsgControl
                     Monitor.Pulse(lockobj); //通知处于等待state的线程继续运行
                 }
             }),null,"",false);
-            while (!Monitor.Wait(lockobj, 1000))
+            //最多等待100秒（HttpWebRequest的默认超时）
+            int waits = 0;
+            while (!Monitor.Wait(lockobj, 1000) && ++waits < 100)
             {
             }
             Monitor.Exit(lockobj);
@@ -143,7 +145,9 @@ namespace VELBELIO.MsgControl
                 }
                 catch (Exception ex)
                 {
-                    throw ex;
+                    //工作线程中不可抛出，按发送失败处理
+                    if (ErrorMsg != null) ErrorMsg(0, 0, ex.Message);
+                    ReceiveTimeOut(num, data);
                 }
             });
         }
@@ -202,7 +206,9 @@ namespace VELBELIO.MsgControl
                     ReceiveTimeOut(ddnum, getdecoding(((DownData.DownLoad)sender).Senddata));
                     break;
                 case DownData.DownEnum.DownEnd://加载ok
-                    ReceiveEnd(ddnum, ((DownData.DownLoad)sender).GetData());
+                    byte[] rdata = null;
+                    try { rdata = ((DownData.DownLoad)sender).GetData(); } catch { }//非base64数据按反序列化失败处理
+                    ReceiveEnd(ddnum, rdata);
                     break;
                 case DownData.DownEnum.DownTimtOut:
                     //原数据 加入timeout

@@ -52,12 +52,18 @@ namespace VELBELIO.MsgControl
             Ljson.Add(first[0]);
             for (int i = 1; i < first.Length - 1; i++)
             {
+                //值中的引号或括号未闭合（字符串含冒号、嵌套对象）时与下一段合并
+                if (first[i].Split('"').Length % 2 == 0 || first[i].Split('{').Length > first[i].Split('}').Length || first[i].Split('[').Length > first[i].Split(']').Length)
+                {
+                    first[i + 1] = first[i] + ":" + first[i + 1];
+                    continue;
+                }
                 //代表第一层包含对象(比较复杂)
                 if (first[i].IndexOf("],") > 0 || first[i].IndexOf("},") > 0)
                 {
-
-                    Ljson.Add(first[i].Split(']')[1].Replace(",", ""));
-                    Rjson.Add(first[i].Split(']')[0] + "]");
+                    int end = Math.Max(first[i].LastIndexOf(']'), first[i].LastIndexOf('}'));
+                    Ljson.Add(first[i].Substring(end + 1).Replace(",", ""));
+                    Rjson.Add(first[i].Substring(0, end + 1));
                 }
                 else
                 {
@@ -73,7 +79,7 @@ namespace VELBELIO.MsgControl
                 if (Ljson[i].Replace("\"", "") == fieldName)
                 {
                     //判断项目是否是数组
-                    if (Rjson[i].IndexOf("[") > 0)
+                    if (Rjson[i].IndexOf("[") >= 0)
                     {
                         return Rjson[i];
                     }

@@ -43,11 +43,11 @@ namespace VELBELIO.MsgControl
         {
             get
             {
-                return mcms[key];
+                lock (lockmcm) { return mcms[key]; }
             }
             set
             {
-                mcms[key] = value;
+                lock (lockmcm) { mcms[key] = value; }
             }
         }
 
