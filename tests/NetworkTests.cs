@@ -154,7 +154,7 @@ namespace VELBELIO.Tests
     public class TransportTests
     {
         //每个连接都回同一个原始HTTP响应的服务器
-        static int RawHttp(string response)
+        internal static int RawHttp(string response)
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

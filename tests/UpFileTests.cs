@@ -170,6 +170,19 @@ namespace VELBELIO.Tests
 
                 Assert.Equal("False 文件已损坏", Download(server, "/big.bin", dir + "/bad.bin", UpFile.MD5.GetMd5Hash(new byte[] { 1 })));
             }
+
+            // Replies without a length, or that end early, end the download with an error.
+            foreach (string reply in new[] { "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n1\r\nA\r\n0\r\n\r\n", "HTTP/1.1 206 Partial\r\nContent-Length: 100\r\n\r\n0123456789" })
+                foreach (bool threads in new[] { true, false })
+                {
+                    var done = new ManualResetEventSlim();
+                    bool ok = true;
+                    var dl = new DownLoad("http://127.0.0.1:" + TransportTests.RawHttp(reply) + "/f", dir + "/f" + Guid.NewGuid(), "00", dir + "/f.upchk");
+                    dl.DownEnd += (sender, str, isok) => { ok = isok; done.Set(); };
+                    ThreadPool.QueueUserWorkItem(o => { if (threads) dl.ThreadStrat(UPForm.thcount); else dl.Start(); });
+                    Assert.True(done.Wait(30000), reply + threads);
+                    Assert.False(ok);
+                }
         }
 
         static void SwapFiles(string app, List<Fileitem> files)
@@ -255,12 +268,15 @@ namespace VELBELIO.Tests
             Assert.Equal(25, new DownLoadEventAges(2048, 512).Value);
             Assert.Equal("100%", new DownLoadEventAges(10, 11).ToString());
             Assert.Equal(100, new DownLoadEventAges(10, 11).Value);
+            Assert.Equal(100, new DownLoadEventAges(0, 0).Value);
 
             string aesKey = "0123456789abcdef0123456789abcdef";
             Assert.Equal("升级", AES.Decode(AES.Encode("升级", aesKey), aesKey));
             Assert.Equal("", AES.Decode(AES.Encode("升级", aesKey), "fedcba9876543210fedcba9876543210"));
             Assert.Equal("升级", UpFile.DES.Decode(UpFile.DES.Encode("升级", "12345678"), "12345678"));
             Assert.Equal("", UpFile.DES.Decode(UpFile.DES.Encode("升级", "12345678"), "87654321"));
+            Assert.Equal("升级", AES.Decode(AES.Encode("升级", aesKey + "++"), aesKey + "++"));
+            Assert.Equal("升级", UpFile.DES.Decode(UpFile.DES.Encode("升级", "12345678++"), "12345678++"));
             Assert.Equal("升级", UpFile.Encryption.DesDecrypt(UpFile.Encryption.DesEncrypt("升级")));
             Assert.Null(UpFile.Encryption.DesDecrypt(UpFile.Encryption.DesEncrypt("升级"), "zzzzzzzz"));
             Assert.Equal("900150983CD24FB0D6963F7D28E17F72", UpFile.Encryption.Encrypt("abc"));

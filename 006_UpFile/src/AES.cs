@@ -32,7 +32,7 @@ namespace UpFile
                 //实例化解密用的类
                 RijndaelManaged rijndaelManaged = new RijndaelManaged();
                 //设置Key
-                rijndaelManaged.Key = Encoding.UTF8.GetBytes(decryptKey);
+                rijndaelManaged.Key = Encoding.UTF8.GetBytes(decryptKey.Substring(0, 32));
                 //设置解密的向量
                 rijndaelManaged.IV = Keys;
                 //解密

@@ -166,7 +166,7 @@ namespace UpFile
             Checking();
             if (isStop) { return; } //是否停止下载
             //获取流
-            webhrp = GetResponse(sourcefile, (int)this.nowfilesize, 0);
+            webhrp = GetResponse(sourcefile, this.nowfilesize, 0);
             if (webhrp == null)
                 return;
             fsize = webhrp.ContentLength;//流长度
@@ -177,6 +177,7 @@ namespace UpFile
                 if (isContinue)//判断连接是否允许继续开始下载
                 {
                     Start();
+                    return;
                 }
                 else
                 {
@@ -232,6 +233,11 @@ namespace UpFile
                 {
                     if (isStop) { return; }
                     int readlen = sfilestream.EndRead(ia);
+                    if (readlen == 0)//连接在数据收全前关闭
+                    {
+                        Unexpectedlyterminated("网络异常", false);
+                        return;
+                    }
                     this.dfilestream.Write(this.filedata, 0, readlen);
                     nowfilesize += readlen;
                     if (nowfilesize > filesize)
@@ -264,7 +270,6 @@ namespace UpFile
                 }
                 catch
                 {
-                    errornum = 0;
                     while (true)
                     {
                         if (isStop) { return; }
@@ -301,7 +306,7 @@ namespace UpFile
             Checking();
             if (isStop) { return; } //是否停止下载
             //获取流
-            webhrp = GetResponse(sourcefile, (int)nowfilesize, 0);
+            webhrp = GetResponse(sourcefile, nowfilesize, 0);
             if (webhrp == null)
                 return;
             slength = webhrp.ContentLength;
@@ -313,6 +318,7 @@ namespace UpFile
                 if (isContinue)//判断连接是否允许继续开始下载
                 {
                     ThreadStrat(thcount);
+                    return;
                 }
                 else
                 {
@@ -396,7 +402,7 @@ namespace UpFile
                     }
                     try
                     {
-                        using (HttpWebResponse MyHttpWebResponse = GetResponse(sourcefile, Convert.ToInt32(this.nowfilesize + nowindex * filedatasize), Convert.ToInt32(thispartlength)))//获取互联网文件http响应
+                        using (HttpWebResponse MyHttpWebResponse = GetResponse(sourcefile, this.nowfilesize + nowindex * filedatasize, Convert.ToInt32(thispartlength)))//获取互联网文件http响应
                         {
                             using (Stream MyStream = MyHttpWebResponse.GetResponseStream())//将响应转换成流 
                             {
@@ -409,6 +415,11 @@ namespace UpFile
                                         if (isStop) { return; }
                                         int readlen = MyStream.Read(data, Convert.ToInt32(nowdatalength), Convert.ToInt32(thispartlength - nowdatalength));   //从数据流读取数据写入本地文件
 
+                                        if (readlen == 0) //连接提前关闭，重试此部分
+                                        {
+                                            retry = true;
+                                            break;
+                                        }
                                         nowdatalength += readlen;
 
                                         if (nowdatalength > thispartlength) //指针不对
@@ -418,7 +429,7 @@ namespace UpFile
                                         }
                                         if (nowdatalength == thispartlength)//已经完成此部分数据下载
                                         {
-                                            downingfilesize += thispartlength;//计算已经交给线程的数量
+                                            Interlocked.Add(ref downingfilesize, thispartlength);//计算已经交给线程的数量
 
                                             if (DownLoading != null)
                                             { this.DownLoading.Invoke(this, new DownLoadEventAges(this.filesize, this.downingfilesize)); }
@@ -596,11 +607,11 @@ namespace UpFile
         /// </summary>
         /// <param name="url"></param>
         /// <returns></returns>
-        private HttpWebResponse GetResponse(string url, int index, int length)
+        private HttpWebResponse GetResponse(string url, long index, int length)
         {
             HttpWebRequest webRequest = null;
             HttpWebResponse response = null;
-            errornum = 0;
+            int tries = 0;//本次请求自己的重试计数，不清零下载的异常计数
             while (true)
             {
 
@@ -624,7 +635,7 @@ namespace UpFile
                     catch
                     {
                     }
-                    if (isContinue)//判断连接是否允许继续开始下载
+                    if (++tries <= errorconst)//判断连接是否允许继续开始下载
                     {
                         continue;
                     }

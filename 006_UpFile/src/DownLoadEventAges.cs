@@ -41,7 +41,7 @@ namespace UpFile
         public override string ToString()
         {
 
-            if (NowFileSize > FileSize)
+            if (NowFileSize >= FileSize)
             {
                 return "100%";
             }
@@ -58,7 +58,7 @@ namespace UpFile
         {
             get
             {
-                if (NowFileSize > FileSize)
+                if (NowFileSize >= FileSize)
                 {
                     return 100;
                 }

@@ -40,6 +40,10 @@ namespace UpFile
             {
                 throw ex;
             }
+            finally
+            {
+                if (oFileStream != null) oFileStream.Close();
+            }
             return strResult;
         }
 
@@ -92,6 +96,10 @@ namespace UpFile
             catch (Exception ex)
             {
                 throw ex;
+            }
+            finally
+            {
+                if (file != null) file.Close();
             }
         }
 

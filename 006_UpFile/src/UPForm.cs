@@ -210,9 +210,9 @@ namespace UpFile
                         nowindex++;
                         dl.Dispose();
 
-                        label2.Text = uPprogress22.Val + "%";
                         label1.Text = nowfilename + "   下载完成";
-                        uPprogress22.Val = Convert.ToInt32((float)(nowindex + 1) / (float)files.Count * 100);
+                        uPprogress22.Val = Convert.ToInt32((float)nowindex / (float)files.Count * 100);
+                        label2.Text = uPprogress22.Val + "%";
                         //执行取消的
                         if (isqx)
                         {
@@ -230,7 +230,7 @@ namespace UpFile
                             Thread.Sleep(3000);
                             notifyIcon1.Dispose();
                             this.Close();
-
+                            return;
                         }
                         //下载下一个 
                         DownStart();
@@ -256,7 +256,7 @@ namespace UpFile
                             Thread.Sleep(3000);
                             notifyIcon1.Dispose();
                             this.Close();
-
+                            return;
                         }
                         //这里休息1秒在执行下一步    
                         System.Threading.Thread.Sleep(1000);

@@ -108,6 +108,7 @@ namespace UpFile
                                 //文件读取
                                 ux = new UpdateXml(doc);
                                 //检查更新
+                                fis.Clear(); htfis.Clear();//重试时不重复加入
                                 fis.AddRange(ux.Files);
                                 htfis.AddRange(ux.HTFiles);
 
@@ -202,6 +203,7 @@ namespace UpFile
                                 {
                                     MessageBox.Show("无法获取更新信息", "更新失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
                                     isup = false;
+                                    ux = null;//未取得完整的更新信息
                                     UPStart.isshowDX = false;
                                     break;
                                 }
@@ -242,8 +244,8 @@ namespace UpFile
                             if (ux != null)
                             {
                                 before.VeRegedit("Versions", ux.Versions);
+                                MessageBox.Show("已经是最新版本", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             }
-                            MessageBox.Show("已经是最新版本", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             dispose();
                         }
                     }));

@@ -106,6 +106,7 @@ namespace UpFile
             }
             else
             {
+                Software.Close();
                 return true;
             }
         }
