@@ -193,9 +193,10 @@ namespace ZNChatApi
             this_instance = this;
             InitInterface();
             // The login callback is passed here rather than registered in InitInterface. The
-            // string copied to unmanaged memory by StringToHGlobalAnsi is not freed in this
-            // method.
-            ChatAPI.LoginToChatServer(Marshal.StringToHGlobalAnsi(id), __OnLoginCallBack);
+            // native side copies the id during the call, so its unmanaged copy is freed after it.
+            IntPtr p_id = Marshal.StringToHGlobalAnsi(id);
+            ChatAPI.LoginToChatServer(p_id, __OnLoginCallBack);
+            Marshal.FreeHGlobal(p_id);
         }
 
         /// <summary>
@@ -206,7 +207,9 @@ namespace ZNChatApi
         {
             // The ids are one comma-separated ANSI string, for example "2,3,4,5"; the results come
             // back through OnUpdateOnlineState.
-            ChatAPI.IniUserInfosForOnlineState(Marshal.StringToHGlobalAnsi(infos));
+            IntPtr p_infos = Marshal.StringToHGlobalAnsi(infos);
+            ChatAPI.IniUserInfosForOnlineState(p_infos);
+            Marshal.FreeHGlobal(p_infos);
         }
         /// <summary>
         /// 发送文本消息
@@ -219,7 +222,9 @@ namespace ZNChatApi
         {
             // Both strings are converted with the ANSI code page, so characters outside it do not
             // reach the native side as typed.
-            ChatAPI.SendMsg(Marshal.StringToHGlobalAnsi(msg_content), Marshal.StringToHGlobalAnsi(to_id), msg_id);
+            IntPtr p_content = Marshal.StringToHGlobalAnsi(msg_content), p_to = Marshal.StringToHGlobalAnsi(to_id);
+            ChatAPI.SendMsg(p_content, p_to, msg_id);
+            Marshal.FreeHGlobal(p_content); Marshal.FreeHGlobal(p_to);
         }
 
         /// <summary>
@@ -229,7 +234,9 @@ namespace ZNChatApi
         /// <param name="msg_id">消息标识ID</param>
         public void SendQuiver(string to_id, int msg_id)
         {
-            ChatAPI.SendQuiver(Marshal.StringToHGlobalAnsi(to_id), msg_id);
+            IntPtr p_to = Marshal.StringToHGlobalAnsi(to_id);
+            ChatAPI.SendQuiver(p_to, msg_id);
+            Marshal.FreeHGlobal(p_to);
         }
         /// <summary>
         /// 发送文件
@@ -241,7 +248,9 @@ namespace ZNChatApi
         {
             // The result of the send is reported through OnSendFilePercentCallBack under the same
             // msg_id.
-            ChatAPI.SendFile(Marshal.StringToHGlobalAnsi(local_path), Marshal.StringToHGlobalAnsi(to_id), msg_id);
+            IntPtr p_path = Marshal.StringToHGlobalAnsi(local_path), p_to = Marshal.StringToHGlobalAnsi(to_id);
+            ChatAPI.SendFile(p_path, p_to, msg_id);
+            Marshal.FreeHGlobal(p_path); Marshal.FreeHGlobal(p_to);
         }
         /// <summary>
         /// 接收文件
@@ -253,7 +262,9 @@ namespace ZNChatApi
         {
             // Progress and the outcome are reported later through OnRecvFilePercentCallBack and
             // OnRecvFileEndCallBack, keyed by file_id.
-            ChatAPI.RecvFile(Marshal.StringToHGlobalAnsi(local_dir), Marshal.StringToHGlobalAnsi(server_json_str), Marshal.StringToHGlobalAnsi(file_id));
+            IntPtr p_dir = Marshal.StringToHGlobalAnsi(local_dir), p_json = Marshal.StringToHGlobalAnsi(server_json_str), p_id = Marshal.StringToHGlobalAnsi(file_id);
+            ChatAPI.RecvFile(p_dir, p_json, p_id);
+            Marshal.FreeHGlobal(p_dir); Marshal.FreeHGlobal(p_json); Marshal.FreeHGlobal(p_id);
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace ZNChatApi
     {
         /// <summary>
         /// Reads the user's own id and one target id, logs in, then sends every typed line to that
-        /// target in an endless loop.
+        /// target until the input ends.
         /// </summary>
         static void Main(string[] args)
         {
@@ -29,6 +29,7 @@ namespace ZNChatApi
                 msg_id++;
                 Console.WriteLine("输入要发送的消息:");
                 var msg_content = Console.ReadLine();
+                if (msg_content == null) break;
                 manager.SendMsg(msg_content, str_target_id, msg_id);
             }
         }
