@@ -329,15 +329,17 @@ namespace uninst
             }
 
             // The form is repainted only on an actual change. Turning resizing off pins
-            // MinimumSize and MaximumSize to the current size.
+            // MinimumSize and MaximumSize to the current size; turning it back on frees them.
             set
             {
                 if (m_isResizable != value)
                     this.Invalidate();
 
-                m_isResizable = value;
                 if (!value)
                     this.MaximumSize = this.MinimumSize = this.Size;
+                else if (!m_isResizable)
+                    this.MaximumSize = this.MinimumSize = Size.Empty;
+                m_isResizable = value;
             }
         }
 
@@ -570,13 +572,15 @@ namespace uninst
             // fall inside the bitmap. A white line inset by 1 pixel follows it.
             pen = new Pen(m_outBorderColor, width);
             g.SmoothingMode = SmoothingMode.HighQuality;
-            g.DrawPath(pen, CreateRoundRectangle(new Rectangle(0, 0, this.Width - 1, this.Height - 1), m_edgeRadius));
+            using (GraphicsPath path = CreateRoundRectangle(new Rectangle(0, 0, this.Width - 1, this.Height - 1), m_edgeRadius))
+                g.DrawPath(pen, path);
             pen.Dispose();
             pen = null;
 
             pen = new Pen(Color.White);
 
-            g.DrawPath(pen, CreateRoundRectangle(new Rectangle(1, 1, this.Width - 3, this.Height - 3), m_edgeRadius));
+            using (GraphicsPath path = CreateRoundRectangle(new Rectangle(1, 1, this.Width - 3, this.Height - 3), m_edgeRadius))
+                g.DrawPath(pen, path);
             g.SmoothingMode = SmoothingMode.Default;
             pen.Dispose();
             pen = null;
@@ -917,13 +921,13 @@ namespace uninst
         /// <summary>
         /// The window region is rebuilt from the new size, because a Region is fixed in pixels and
         /// would clip a resized form to its old outline. Sizes of 100 or less in either direction
-        /// keep the previous region.
+        /// keep the previous region; the size change is still passed on to the base class.
         /// </summary>
         protected override void OnSizeChanged(EventArgs e)
         {
-            if (this.Width <= 100 || this.Height <= 100) return;
+            if (this.Width <= 100 || this.Height <= 100) { base.OnSizeChanged(e); return; }
 
-            
+            if (m_Region != null) m_Region.Dispose();
              m_Region = CreateRoundRectangle(new Rectangle(0, 0, this.Width, this.Height), m_edgeRadius);
              
             MakeRoundForm();
@@ -976,6 +980,8 @@ namespace uninst
             e.Graphics.DrawImageUnscaled(offsetImage, 0, 0, this.Width, this.Height);
             g.Dispose();
             g = null;
+            if (bmpIcon != null && null == m_icon)
+                bmpIcon.Dispose();
 
             offsetImage.Dispose();
             offsetImage = null;
@@ -987,6 +993,7 @@ namespace uninst
         /// </summary>
         protected override void OnMouseDown(MouseEventArgs e)
         {
+            base.OnMouseDown(e);
             this.isdown = true;
 
             this.mouseX = MousePosition.X - this.Location.X;
@@ -1009,6 +1016,7 @@ namespace uninst
         /// <param name="e">事件参数</param>
         protected override void OnMouseUp(MouseEventArgs e)
         {
+            base.OnMouseUp(e);
             this.isdown = false;
 
             if (e.Button == MouseButtons.Left)
@@ -1055,6 +1063,7 @@ namespace uninst
         /// </summary>
         protected override void OnMouseMove(MouseEventArgs e)
         {
+            base.OnMouseMove(e);
 
             int ifinalNewX = MousePosition.X - this.Location.X;
             int ifinalNewY = MousePosition.Y - this.Location.Y;
@@ -1185,6 +1194,7 @@ namespace uninst
         /// </summary>
         protected override void OnDoubleClick(EventArgs e)
         {
+            base.OnDoubleClick(e);
             if (IsMouseInTitleBar)
             {
                 if (!this.MaximizeBox)
@@ -1208,9 +1218,10 @@ namespace uninst
             {
                 case WM_NCHITTEST:
                     // For WM_NCHITTEST, LParam packs the cursor's screen coordinates: X in the low
-                    // 16 bits and Y in the high 16 bits. They must be converted to client
+                    // 16 bits and Y in the high 16 bits, each signed (negative left of or above the
+                    // primary monitor). They must be converted to client
                     // coordinates before being compared with ClientSize.
-                    Point vPoint = new Point((int)m.LParam & 0xFFFF, ((int)m.LParam >> 16) & 0xFFFF);
+                    Point vPoint = new Point((short)((int)m.LParam & 0xFFFF), (short)(((int)m.LParam >> 16) & 0xFFFF));
                     vPoint = PointToClient(vPoint);
                     // Corners are tested before plain edges so a point near both edges gets a
                     // diagonal resize. For example, with ClientSize 207x117, the point (3, 114) is
