@@ -60,6 +60,8 @@ namespace VELBELIO.Interaction
             // Restarts paging at the first character; without it a second preview or print would
             // begin where the last one ended.
             checkPrint = 0;
+            // The chosen font applies to the whole text when it is laid out on the pages.
+            richTextBoxPrintCtrl1.Font = m_Font;
         }
         /// <summary>
         /// 页面布局
@@ -77,7 +79,7 @@ namespace VELBELIO.Interaction
         public void Preview()
         {
             InitPrint();
-            // A fresh dialog per preview, since the closing handler disposes the previous one.
+            // A fresh dialog per preview; it is disposed once it has closed.
             pdlg = new PrintPreviewDialog();
             pdlg.Document = printDocument1;
             pdlg.WindowState = FormWindowState.Normal;
@@ -92,6 +94,7 @@ namespace VELBELIO.Interaction
                 MessageBox.Show(e.Message,"打印出错",MessageBoxButtons.OK,MessageBoxIcon.Error);
                
             }
+            pdlg.Dispose();
         }
         /// <summary>
         /// 打印
@@ -192,6 +195,7 @@ namespace VELBELIO.Interaction
                 // than replacing it.
                 richTextBoxPrintCtrl1.Select(richTextBoxPrintCtrl1.Text.Length, 0);//光标位置
                 richTextBoxPrintCtrl1.SelectedRtf = r.Rtf;
+                r.Dispose();
             }
         }
         
