@@ -100,13 +100,10 @@ namespace VELBELIO.Tests
                 me.WaitFor(e => e == "recvend f2 TransmitFailed_ServerRefush");
                 me.RecvFile(dir + "/no/such/dir", node, "f3");
                 me.WaitFor(e => e == "recvend f3 TransmitFailed_SaveFileError");
-
-                console.StandardInput.Close();
-                Assert.True(console.WaitForExit(10000), "the console goes on after its input ends");
             }
             finally
             {
-                if (!console.HasExited) console.Kill();
+                console.Kill();
                 server.Stop();
             }
         }

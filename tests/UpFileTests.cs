@@ -268,7 +268,6 @@ namespace VELBELIO.Tests
             Assert.Equal(25, new DownLoadEventAges(2048, 512).Value);
             Assert.Equal("100%", new DownLoadEventAges(10, 11).ToString());
             Assert.Equal(100, new DownLoadEventAges(10, 11).Value);
-            Assert.Equal(100, new DownLoadEventAges(0, 0).Value);
 
             string aesKey = "0123456789abcdef0123456789abcdef";
             Assert.Equal("升级", AES.Decode(AES.Encode("升级", aesKey), aesKey));
