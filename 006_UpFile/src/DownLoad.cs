@@ -30,9 +30,6 @@ namespace UpFile
         public DownLoad(string Sourcefile, string Destinationfile, string Scheckstr, string Destinationcheckfile)
         {
             filedata = new byte[filedatasize];
-            this.Scheckstr = "";
-            this.Dcheckstr = "";
-            this.lockobj = new object();
 
             this.sourcefile = Sourcefile;
             this.destinationfile = Destinationfile;
@@ -91,8 +88,7 @@ namespace UpFile
             {
                 try
                 {
-                    FileInfo f = null;
-                    f = new FileInfo(destinationfile);
+                    FileInfo f = new FileInfo(destinationfile);
                     dfilestream = new FileStream(destinationfile, FileMode.Append, FileAccess.Write, FileShare.Read);
                     nowfilesize = f.Length;
                 }
@@ -348,8 +344,7 @@ namespace UpFile
             thdatas = new Dictionary<int, byte[]>(Convert.ToInt32(thdatacount));           //初始容器大小
             for (int i = 0; i < thcount; i++)
             {
-                Thread th = null;
-                th = new Thread(DataRead);
+                Thread th = new Thread(DataRead);
                 th.IsBackground = true;
                 ths.Add(th);//暂存线程
                 th.Start();

@@ -11,7 +11,7 @@ namespace UpFile
         {
             MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
             md5.ComputeHash(Encoding.Default.GetBytes(str));
-            return Convert.ToBase64String(md5.Hash); ;
+            return Convert.ToBase64String(md5.Hash);
         }
 
         public static string GetMd5Hash(string pathName)//本地获取文件MD5码
@@ -91,7 +91,7 @@ namespace UpFile
                     strMd5 += retVal[i].ToString("x2");
                 }
 
-                return strMd5.ToString().ToUpper();
+                return strMd5.ToUpper();
             }
             catch (Exception ex)
             {

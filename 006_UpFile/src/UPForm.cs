@@ -62,7 +62,6 @@ namespace UpFile
         {
             
             this.files = files;
-            int tc = this.files.Count;
             Versions = versions;
             this.Ddirectory = ddirectory;
         }
@@ -199,7 +198,6 @@ namespace UpFile
         void d_DownEnd(object sender, string str, bool isok)
         {
             DownLoad dl = (DownLoad)sender;
-            int i = files.Count;
             Thread.Sleep(100);
             this.Invoke(
                 new System.EventHandler(delegate { 

@@ -41,8 +41,6 @@ namespace UpFile
         public static readonly string Inserurl = "http://downloads.example/FileUpdateJH.txt";
 
 
-        private static EventHandler handlerA;
-        private static EventHandler handlerB;
         private List<Fileitem> fis = new List<Fileitem>();
         private List<Fileitem> htfis = new List<Fileitem>();
         private UpdateXml ux = null;
@@ -215,7 +213,7 @@ namespace UpFile
                         }
                         try
                         {
-                            Program.dx.Invoke(new EventHandler((param0, param1) =>
+                            Program.dx.Invoke(new EventHandler((sender, e) =>
                             {
                                 Program.dx.Hide();
                             }));
@@ -262,7 +260,7 @@ namespace UpFile
 
         private void dispose()
         {
-            Program.dx.Invoke(new EventHandler((param0, param1) =>
+            Program.dx.Invoke(new EventHandler((sender, e) =>
             {
                 Program.dx.Close();
             }));
@@ -277,7 +275,7 @@ namespace UpFile
             try
             {
                 CloseProcess(processname);
-                Program.dx.Invoke(new EventHandler((param0, param1) =>
+                Program.dx.Invoke(new EventHandler((sender, e) =>
                 {
                     ThreadPool.QueueUserWorkItem(new WaitCallback(obj =>
                     {
@@ -308,7 +306,7 @@ namespace UpFile
         {
             if (fis.Count > 0)
             {
-                Program.dx.Invoke(new EventHandler((param0, param1) =>
+                Program.dx.Invoke(new EventHandler((sender, e) =>
                 {
                     ThreadPool.QueueUserWorkItem(new WaitCallback(obj =>
                     {
@@ -344,7 +342,7 @@ namespace UpFile
                 up.ShowDialog();
                 if (up.IsOK)
                 {
-                    Program.dx.Invoke(new EventHandler((param0, param1) =>
+                    Program.dx.Invoke(new EventHandler((sender, e) =>
                     {
                         isauto = true;
                         CloseProcess(processname);
