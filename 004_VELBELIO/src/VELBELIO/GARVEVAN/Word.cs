@@ -131,7 +131,7 @@ namespace VELBELIO.GARVEVAN
                             ThreadPool.QueueUserWorkItem(new WaitCallback(delegate(object nobj)
                             {
                                 int num = Config.STimeOutCount * 5;
-                                int tm = (int)Config.Schecktime / 5;
+                                int tm = Config.Schecktime / 5;
                                 while (num > 0)
                                 {
                                     if (newci.Link) break;
@@ -437,7 +437,7 @@ namespace VELBELIO.GARVEVAN
                             if (TimeOutCheck)
                             {
                                 forcount = true;
-                                Thread.Sleep((int)Config.ScheckStart);
+                                Thread.Sleep(Config.ScheckStart);
                                 try
                                 {
                                     if (buf.SendData == null)
@@ -473,7 +473,7 @@ namespace VELBELIO.GARVEVAN
                                             ci.SendOverInform(buf.BagNum, dbf);
                                         }
                                         num--;
-                                        Thread.Sleep((int)Config.Schecktime);
+                                        Thread.Sleep(Config.Schecktime);
                                     }
                                 }
                                 if (forcount)
@@ -492,7 +492,7 @@ namespace VELBELIO.GARVEVAN
                             if (isWaitReply)
                             {
                                 forcount = true;
-                                Thread.Sleep((int)Config.RcheckStart);
+                                Thread.Sleep(Config.RcheckStart);
                                 try
                                 {
                                     if (buf.ReceviesBag)
@@ -532,7 +532,7 @@ namespace VELBELIO.GARVEVAN
                                             break;
                                         }
                                         num--;
-                                        Thread.Sleep((int)Config.Rchecktime);
+                                        Thread.Sleep(Config.Rchecktime);
                                     }
                                 }
                                 if (forcount)
@@ -583,7 +583,7 @@ namespace VELBELIO.GARVEVAN
                             if (TimeOutCheck)
                             {
                                 forcount = true;
-                                Thread.Sleep((int)Config.ScheckStart);
+                                Thread.Sleep(Config.ScheckStart);
                                 try
                                 {
                                     if (buf.SendData == null)
@@ -621,7 +621,7 @@ namespace VELBELIO.GARVEVAN
                                             ci.SendOverInform(buf.BagNum, dbf);
                                         }
                                         num--;
-                                        Thread.Sleep((int)Config.Schecktime);
+                                        Thread.Sleep(Config.Schecktime);
                                     }
                                 }
                                 if (forcount)
@@ -641,7 +641,7 @@ namespace VELBELIO.GARVEVAN
                             if (isWaitReply)
                             {
                                 forcount = true;
-                                Thread.Sleep((int)Config.RcheckStart);
+                                Thread.Sleep(Config.RcheckStart);
                                 try
                                 {
                                     if (buf.ReceviesBag)
@@ -683,7 +683,7 @@ namespace VELBELIO.GARVEVAN
                                             break;
                                         }
                                         num--;
-                                        Thread.Sleep((int)Config.Rchecktime);
+                                        Thread.Sleep(Config.Rchecktime);
                                     }
                                 }
                                 if (forcount)
@@ -709,7 +709,7 @@ namespace VELBELIO.GARVEVAN
                     th.Start();
                 }
             }
-            catch (Exception) { ;}
+            catch (Exception) { }
         }
 
         //--------------------------------------连接相关-------------------------------------
@@ -738,13 +738,12 @@ namespace VELBELIO.GARVEVAN
                 ThreadPool.QueueUserWorkItem(new WaitCallback(delegate(object obj)
                 {
                     int num = Config.LinkTimeOutCount;
-                    uint nums = (uint)Config.LinkTimeOut;
                     while (num > 0)
                     {
                         if (stop) break;
                         if (!ci.SendLink() && !ci.Sendtest) break;
                         if (ci.Link) break;
-                        Thread.Sleep((int)nums);
+                        Thread.Sleep(Config.LinkTimeOut);
                         num--;
                     }
                     lock (lockobj)
@@ -784,8 +783,8 @@ namespace VELBELIO.GARVEVAN
                         conn[key].SendOnline();
                         conn[key].UpLastLinkTime();
                     }
-                    catch (Exception) { ;}
-                    Thread.Sleep((int)Config.Ochecktime);
+                    catch (Exception) { }
+                    Thread.Sleep(Config.Ochecktime);
                 }
             }));
         }
