@@ -162,7 +162,6 @@ namespace VELBELIO.MsgControl
             {
                 ddnum = num;
                 filedata = new Byte[filedatasize];
-                lockobj = new Object();
                 sourcefile = Sourcefile;
                 ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(ValidateServerCertificate);
 

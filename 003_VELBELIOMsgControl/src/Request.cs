@@ -29,13 +29,13 @@ namespace VELBELIO.MsgControl
 
         static Request()
         {
-            Request.wd.ReceiveEnd += new VELBELIO.GARVEVAN.WordEvent(Request.wd_ReceiveEnd);
-            Request.wd.ReceiveIng += new VELBELIO.GARVEVAN.WordInEvent(Request.wd_ReceiveIng);
-            Request.wd.SendIng += new VELBELIO.GARVEVAN.WordEvent(Request.wd_SendIng);
-            Request.wd.SendEnd += new VELBELIO.GARVEVAN.WordEvent(Request.wd_SendEnd);
-            Request.wd.SendTimeOut += new VELBELIO.GARVEVAN.WordEvent(Request.wd_SendTimeOut);
-            Request.wd.LinkErrorEvent += new VELBELIO.GARVEVAN.WordLinkEvent(Request.wd_LinkErrorEvent);
-            Request.wd.ReceiveTimeOut += new VELBELIO.GARVEVAN.WordEvent(Request.wd_ReceiveTimeOut);
+            Request.wd.ReceiveEnd += new WordEvent(Request.wd_ReceiveEnd);
+            Request.wd.ReceiveIng += new WordInEvent(Request.wd_ReceiveIng);
+            Request.wd.SendIng += new WordEvent(Request.wd_SendIng);
+            Request.wd.SendEnd += new WordEvent(Request.wd_SendEnd);
+            Request.wd.SendTimeOut += new WordEvent(Request.wd_SendTimeOut);
+            Request.wd.LinkErrorEvent += new WordLinkEvent(Request.wd_LinkErrorEvent);
+            Request.wd.ReceiveTimeOut += new WordEvent(Request.wd_ReceiveTimeOut);
         }
 
         private static void wd_LinkErrorEvent(uint key, bool link, IPEndPoint RIP)
