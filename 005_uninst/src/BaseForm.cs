@@ -515,7 +515,7 @@ namespace uninst
         private GraphicsPath CreateBottomRadialPath(Rectangle rectangle)
         {
             GraphicsPath path = new GraphicsPath();
-            RectangleF rect = (RectangleF)rectangle;
+            RectangleF rect = rectangle;
             rect.X -= rectangle.Width * 0.35f;
             rect.Y -= rectangle.Height * 0.15f;
             rect.Width *= 1.7f;
@@ -1034,7 +1034,7 @@ namespace uninst
                 m_isMouseInMinSizeButton = false;
                 this.WindowState = FormWindowState.Minimized;
                 if (this.OnMinForm != null)
-                    this.OnMinForm((object)this, new EventArgs());
+                    this.OnMinForm(this, new EventArgs());
             }
 
             if (IsMouseInMaxButton)
@@ -1213,8 +1213,7 @@ namespace uninst
         protected override void WndProc(ref Message m)
         {
             base.WndProc(ref m);
-            int m_Message = (int)m.Msg;
-            switch (m_Message)
+            switch (m.Msg)
             {
                 case WM_NCHITTEST:
                     // For WM_NCHITTEST, LParam packs the cursor's screen coordinates: X in the low
