@@ -16,7 +16,7 @@ for f in big.bin VELBELIO.exe current.txt; do
 done
 sed "${sed_args[@]}" "$here/UpdateJH.template.xml" > "$run/www/UpdateJH.txt"
 nginx -p "$run" -c "$here/nginx.conf"
-cp -r "$root/006_UpFile/bin/Debug/net48" "$app"
+cp -r "$root/UpFile/bin/Debug/net48" "$app"
 cp "$run/www/files/current.txt" "$app/"
 echo "old payload" > "$app/big.bin"
 # Mono's registry lacks the Uninstall key that Windows always has; UpFile stores its version under it.
