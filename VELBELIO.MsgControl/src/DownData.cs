@@ -58,7 +58,7 @@ namespace VELBELIO.MsgControl
             public int Value
             {
                 get {
-                    return Convert.ToInt32(((float)NowFileSize / (float)FileSize * 100f));
+                    return Convert.ToInt32((float)NowFileSize / (float)FileSize * 100f);
                 }
             }
         }

@@ -477,7 +477,7 @@ namespace VELBELIO.GARVEVAN
                         uint becount = Convert.ToUInt32(SplitNOtBag[i]);
                         if (becount == lop - 1)
                         {
-                            sendbagsize = (uint)databuffer.SendData.Length - (uint)((lop - 1) * EveryOneBagSize);
+                            sendbagsize = (uint)databuffer.SendData.Length - (lop - 1) * EveryOneBagSize;
 
                         }
                         btm = new byte[sendbagsize];

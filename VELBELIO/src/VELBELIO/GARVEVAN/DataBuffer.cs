@@ -87,7 +87,7 @@ namespace VELBELIO.GARVEVAN
             }
             else
             {
-                return (int)(((float)(_receivedata.Count)) / (float)RCount * 100);
+                return (int)((float)_receivedata.Count / (float)RCount * 100);
             }
         }
 
