@@ -5,7 +5,7 @@ using uninst;
 namespace BaseFormExample
 {
     /// <summary>
-    /// Shows a BaseForm window (library 005) with a label; close it with its close button.
+    /// Shows a BaseForm window (library uninst) with a label; close it with its close button.
     /// </summary>
     class Program
     {

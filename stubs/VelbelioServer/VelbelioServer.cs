@@ -1,5 +1,5 @@
 // Stand-in for the product's back-end server, which is not part of this code. It is a plain echo
-// server for the client stack (003 Request / HttpRequest), listening on 127.0.0.1 only:
+// server for the client stack (VELBELIO.MsgControl Request / HttpRequest), listening on 127.0.0.1 only:
 //   UDP  - the project's own GARVEVAN Word in server mode; a request that waits for a reply gets its
 //          own Params back on the same packet number, one that waits for none is pushed back to the
 //          client as a server message of the same Fenum and Params.
