@@ -420,7 +420,7 @@ namespace VELBELIO.MsgControl
         public override bool SendTimeOutBag(uint key, uint num)
         {
             byte[] data = null;
-            bool bo = false;
+            bool isok = false;
             lock (Request.timeOutBag)
             {
                 if (Request.timeOutBag.ContainsKey(key))
@@ -428,13 +428,13 @@ namespace VELBELIO.MsgControl
                     if (Request.timeOutBag[key].ContainsKey(num))
                     {
                         data = Request.timeOutBag[key][num];
-                        bo = true;
+                        isok = true;
                     }
                 }
             }
-            if (bo)
+            if (isok)
                 Request.wd.Send(data, key, true, true, DataBuffEnum.File, num);
-            return bo;
+            return isok;
         }
 
         public override void RemoveRequest(uint key, uint bnum)

@@ -342,7 +342,7 @@ namespace VELBELIO.GARVEVAN
             lock (lockkeyloop)
             {
                 if (keyloop > Config.MaxLinkCount) { keyloop = 1; }
-                int aa = 0;
+                int wrapped = 0;
                 while (true)
                 {//从上一次停止位置开始检索
                     if (this[keyloop] == null)
@@ -360,14 +360,14 @@ namespace VELBELIO.GARVEVAN
                         keyloop++;
                         if (keyloop > Config.MaxLinkCount)
                         {
-                            if (aa == 1)
+                            if (wrapped == 1)
                             {
                                 //没有可用的Key值
                                 return 0;
                             }
                             else
                             {
-                                keyloop = 1; aa = 1;
+                                keyloop = 1; wrapped = 1;
                             }
                         }
                     }

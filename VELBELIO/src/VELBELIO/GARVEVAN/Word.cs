@@ -225,13 +225,13 @@ namespace VELBELIO.GARVEVAN
                     if (Config.IsShowOnline) DebugControl.ShowTestMsg("心跳");
                     return;
                 }
-                bool cerate = false;
+                bool iscreate = false;
                 if (db.Comm == CommandEnum.Top || db.Comm == CommandEnum.DataInfo || db.Comm == CommandEnum.OnlyOne || db.Comm == CommandEnum.OnlyOneWait || db.Comm == CommandEnum.SendOver)
                 {
-                    cerate = true;
+                    iscreate = true;
                     if (Config.IsShowSteps) DebugControl.ShowTestMsg("创建缓存" + db.Bagnum + "：" + Enum.GetName(typeof(CommandEnum), db.Comm));
                 }
-                DataBuffer buf = ci.GetBuffer(db.Bagnum, db.SendOrResive, cerate);
+                DataBuffer buf = ci.GetBuffer(db.Bagnum, db.SendOrResive, iscreate);
                 if (buf == null)
                 {
                     if (Config.IsShowSteps) DebugControl.ShowTestMsg("无法获取缓存" + db.Bagnum + "：" + Enum.GetName(typeof(CommandEnum), db.Comm));
@@ -334,9 +334,9 @@ namespace VELBELIO.GARVEVAN
                 }
                 if (Config.IsShowSteps) DebugControl.ShowTestMsg("处理完毕" + db.Bagnum + "：" + Enum.GetName(typeof(CommandEnum), db.Comm));
             }
-            catch (Exception errworld)
+            catch (Exception ex)
             {
-                DebugControl.ThrowException(errworld, "连接异常366");
+                DebugControl.ThrowException(ex, "连接异常366");
             }
             
 
